@@ -1,0 +1,33 @@
+using Twitter.Helper.Models;
+
+namespace Twitter.Helper;
+
+public interface ITwitterRecordHelper
+{
+    Task<bool> ExistsAsync(string user, CancellationToken cancellationToken = default);
+
+    Task<bool> ExistsAsync(string url, string user, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Returns how many posts remain after filtering, the input total, and the remaining posts.
+    /// </summary>
+    Task<(int filtered, int all, IEnumerable<TwitterPostModel>)> FilterDownloadedAsync(IEnumerable<TwitterPostModel> posts, CancellationToken cancellationToken = default);
+
+    Task<bool> InsertAsync(TwitterPostModel post, CancellationToken cancellationToken = default);
+
+    Task<bool> InsertAsync(TwitterRecordModel record, CancellationToken cancellationToken = default);
+
+    Task<IEnumerable<TwitterRecordUpdateModel>> GetUpdateAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Returns null when the user has no update record.
+    /// </summary>
+    Task<TwitterRecordUpdateModel?> GetUpdateAsync(string user, CancellationToken cancellationToken = default);
+
+    Task<IEnumerable<TwitterRecordUpdateCommunityModel>> GetUpdateCommunityAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Returns null when the community has no update record.
+    /// </summary>
+    Task<TwitterRecordUpdateCommunityModel?> GetUpdateCommunityAsync(string communityId, CancellationToken cancellationToken = default);
+}
