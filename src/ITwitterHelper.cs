@@ -18,12 +18,12 @@ public interface ITwitterHelper : IDisposable
     Task<IEnumerable<TwitterPostModel>> GetRecommendPostAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns a count and a number along with the posts; the tuple items are unnamed, so check the
-    /// implementation for their meaning.
+    /// Returns the header's post count, the number of posts already saved, and the posts not yet
+    /// saved.
     /// </summary>
-    Task<(long, int, IEnumerable<TwitterPostModel>)> GetPostAsync(string user, CancellationToken cancellationToken = default);
+    Task<(long Count, int Skip, IEnumerable<TwitterPostModel> Posts)> GetPostAsync(string user, CancellationToken cancellationToken = default);
 
-    Task<(long, int, IEnumerable<TwitterPostModel>)> GetMediaAsync(string user, CancellationToken cancellationToken = default);
+    Task<(long Count, int Skip, IEnumerable<TwitterPostModel> Posts)> GetMediaAsync(string user, CancellationToken cancellationToken = default);
 
     Task<IEnumerable<TwitterPostModel>> ScrollRecommendPostAsync(CancellationToken cancellationToken = default);
 
@@ -31,9 +31,9 @@ public interface ITwitterHelper : IDisposable
     /// By default post scrolling can stop at already-recorded history, while media scrolling keeps
     /// going.
     /// </summary>
-    Task<(int, IEnumerable<TwitterPostModel>)> ScrollPostAsync(bool timelineEndByHistory = true, CancellationToken cancellationToken = default);
+    Task<(int Skip, IEnumerable<TwitterPostModel> Posts)> ScrollPostAsync(bool timelineEndByHistory = true, CancellationToken cancellationToken = default);
 
-    Task<(int, IEnumerable<TwitterPostModel>)> ScrollMediaAsync(bool timelineEndByHistory = false, CancellationToken cancellationToken = default);
+    Task<(int Skip, IEnumerable<TwitterPostModel> Posts)> ScrollMediaAsync(bool timelineEndByHistory = false, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The download time is optional; posts and download time go into the result model.
@@ -54,11 +54,11 @@ public interface ITwitterHelper : IDisposable
 
     Task<IEnumerable<TwitterPostModel>> GetPostVideoAsync(string user, CancellationToken cancellationToken = default);
 
-    Task<(int, IEnumerable<TwitterPostModel>)> GetCommunityPostAsync(string communityId, CancellationToken cancellationToken = default);
+    Task<(int Skip, IEnumerable<TwitterPostModel> Posts)> GetCommunityPostAsync(string communityId, CancellationToken cancellationToken = default);
 
-    Task<(int, IEnumerable<TwitterPostModel>)> ScrollCommunityPostAsync(bool timelineEndByHistory = true, CancellationToken cancellationToken = default);
+    Task<(int Skip, IEnumerable<TwitterPostModel> Posts)> ScrollCommunityPostAsync(bool timelineEndByHistory = true, CancellationToken cancellationToken = default);
 
-    Task<(int, IEnumerable<TwitterPostModel>)> GetCommunityMediaAsync(string communityId, CancellationToken cancellationToken = default);
+    Task<(int Skip, IEnumerable<TwitterPostModel> Posts)> GetCommunityMediaAsync(string communityId, CancellationToken cancellationToken = default);
 
-    Task<(int, IEnumerable<TwitterPostModel>)> ScrollCommunityMediaAsync(bool timelineEndByHistory = false, CancellationToken cancellationToken = default);
+    Task<(int Skip, IEnumerable<TwitterPostModel> Posts)> ScrollCommunityMediaAsync(bool timelineEndByHistory = false, CancellationToken cancellationToken = default);
 }

@@ -9,9 +9,10 @@ public interface ITwitterRecordHelper
     Task<bool> ExistsAsync(string url, string user, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns how many posts remain after filtering, the input total, and the remaining posts.
+    /// Returns the running count of saved URLs, how many of these posts were saved, and the posts
+    /// not yet saved.
     /// </summary>
-    Task<(int filtered, int all, IEnumerable<TwitterPostModel>)> FilterDownloadedAsync(IEnumerable<TwitterPostModel> posts, CancellationToken cancellationToken = default);
+    Task<(int Downloaded, int Record, IEnumerable<TwitterPostModel> Posts)> FilterDownloadedAsync(IEnumerable<TwitterPostModel> posts, CancellationToken cancellationToken = default);
 
     Task<bool> InsertAsync(TwitterPostModel post, CancellationToken cancellationToken = default);
 

@@ -1,7 +1,9 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using NET.Helper.Browsing;
+using NET.Extensions.Database.SqlServer;
+using NET.Helper.Browsing.Extensions;
 using Twitter.Helper.Helpers;
+using Twitter.Helper.Models;
 using Twitter.Helper.Options;
 
 namespace Twitter.Helper
@@ -44,6 +46,7 @@ namespace Twitter.Helper
             }
 
             services.AddBrowsingHelper();
+            services.AddSqlServerContext<TwitterDbContext, TwitterOption>(option => option.ConnectionString!);
             // Helpers are scoped, so each scope gets its own instances.
             services.AddScoped<ITwitterHelper, TwitterHelper>();
             services.AddScoped<ITwitterNotifyHelper, TwitterNotifyHelper>();

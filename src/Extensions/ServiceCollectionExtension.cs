@@ -1,8 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using NET.Extensions.Enum;
 using NET.Extensions.Setting;
 using NET.Helper.Browsing.Extensions;
-using NET.Helper.Browsing.Interceptors;
 using NET.Extensions;
 using NET.Extensions.Database.SqlServer;
 using Twitter.Helper.Helpers;

@@ -178,7 +178,7 @@ namespace Twitter.Helper.Helpers
                 await httpClient.SendToChatAsync("# 未讀: https://x.com/" + post.PostUser, null, db.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
                 // The author is recorded only after the message is posted, so a failed post leaves
                 // them eligible to be reported again.
-                await TwitterNotifies.InsertAsync(post.PostUser);
+                await TwitterNotifies.InsertAsync([new TwitterNotifyModel() { User = post.PostUser, UserSHA = post.PostUser.EncryptSHA() }], cancellationToken);
                 // Imports the notify file only after a successful send, then deletes it; an
                 // exception here still returns false even though the message went out.
                 await ImportFileAsync(cancellationToken);
