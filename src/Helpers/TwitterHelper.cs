@@ -411,7 +411,7 @@ namespace Twitter.Helper.Helpers
             // retried later.
             if (model.DownloadBytes > 0)
             {
-                await this.twitterRecordHelper.InsertAsync(model, cancellationToken);
+                await this.twitterRecordHelper.InsertAsync(model.Map<TwitterDownloadModel, TwitterPostModel>(), cancellationToken);
             }
 
             // Spaces out successive image downloads by DownloadInterval seconds, including after

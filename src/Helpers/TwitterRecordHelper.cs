@@ -155,11 +155,11 @@ namespace Twitter.Helper.Helpers
             return file.Length > 102400;
           }).Select(file =>
           {
-            // The parent folder name stands in as the user and the file name without its extension
-            // as the key; this matches the last path segment of a post URL in the check below, so
-            // a file "abc.jpg" in folder "alice" matches a post URL ending in "/abc.jpg" for user
-            // "alice".
-            return (downloadDirectory.Name, file.Name.Replace(file.Extension, string.Empty));
+            // The user whose folder is read stands in as the user and the file name without its
+            // extension as the key; this matches the last path segment of a post URL in the check
+            // below, so a file "abc.jpg" in folder "alice" or "alice/20240131" matches a post URL
+            // ending in "/abc" for user "alice".
+            return (user, file.Name.Replace(file.Extension, string.Empty));
           })).ToArray();
         fileList.AddRange(tempFiles);
       }

@@ -29,6 +29,7 @@ internal sealed class TestHost : IDisposable
         ["Twitter:DownloadCommunityFolder"] = this.DownloadCommunityFolder,
         ["Twitter:NotifyFile"] = Path.Combine(this.Folder, "notify.txt"),
         ["Twitter:DownloadInterval"] = "0",
+        ["Twitter:SynologyChatWebhook"] = "http://127.0.0.1:1/chat",
     };
 
     public static IConfiguration Configuration(IDictionary<string, string?> settings) => new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
