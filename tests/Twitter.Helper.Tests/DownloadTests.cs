@@ -26,7 +26,7 @@ public class DownloadTests : IDisposable
             Interlocked.Increment(ref this.requests);
             await context.Response.OutputStream.WriteAsync(new byte[context.Request.Url!.AbsolutePath.StartsWith("/empty/") ? 0 : 204800]);
         }, out this.url);
-        var provider = TestHost.Provider(this.host.Settings);
+        var provider = this.host.Provider(this.host.Settings);
         this.twitter = provider.GetRequiredService<ITwitterHelper>();
         this.records = provider.GetRequiredService<ITwitterRecordHelper>();
     }

@@ -33,7 +33,7 @@ public class NotifyTests : IDisposable
         }, out var url);
         var settings = this.host.Settings;
         settings["Twitter:SynologyChatWebhook"] = url + "webapi/entry.cgi";
-        this.provider = TestHost.Provider(settings);
+        this.provider = this.host.Provider(settings);
         this.notify = this.provider.GetRequiredService<ITwitterNotifyHelper>();
     }
 

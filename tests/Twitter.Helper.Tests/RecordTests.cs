@@ -14,7 +14,7 @@ public class RecordTests : IDisposable
 
     public RecordTests()
     {
-        this.provider = TestHost.Provider(this.host.Settings);
+        this.provider = this.host.Provider(this.host.Settings);
         this.records = this.provider.GetRequiredService<ITwitterRecordHelper>();
     }
 

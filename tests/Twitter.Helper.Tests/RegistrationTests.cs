@@ -32,7 +32,7 @@ public class RegistrationTests
 
         try
         {
-            var provider = TestHost.Provider(settings);
+            var provider = host.Provider(settings);
             var option = ResolveAll(provider);
 
             Assert.Equal("http://127.0.0.1:1/configured", option.SynologyChatWebhook);
@@ -47,12 +47,12 @@ public class RegistrationTests
         }
 
         settings.Remove("ConnectionStrings:TWITTER");
-        var exception = Assert.Throws<Exception>(() => TestHost.Provider(settings).GetRequiredService<IOptions<TwitterOption>>().Value);
+        var exception = Assert.Throws<Exception>(() => host.Provider(settings).GetRequiredService<IOptions<TwitterOption>>().Value);
         Assert.Equal("無法從網頁設定取得連線名稱為 TWITTER 的字串", exception.Message);
 
         settings.Remove("Twitter:SynologyChatWebhook");
         settings.Remove("Urls:TWITTER_CHAT");
-        exception = Assert.Throws<Exception>(() => TestHost.Provider(settings).GetRequiredService<IOptions<TwitterOption>>().Value);
+        exception = Assert.Throws<Exception>(() => host.Provider(settings).GetRequiredService<IOptions<TwitterOption>>().Value);
         Assert.Equal("無法從網頁設定取得連結名稱為 TWITTER_CHAT 的字串", exception.Message);
     }
 

@@ -13,6 +13,8 @@ namespace Twitter.Helper.Tests;
 /// </summary>
 internal sealed class TestHost : IDisposable
 {
+    private readonly List<IServiceScope> scopes = [];
+
     public string Folder { get; } = Directory.CreateTempSubdirectory("twitter-helper-").FullName;
 
     public string DownloadFolder => Path.Combine(this.Folder, "downloads");
@@ -36,10 +38,43 @@ internal sealed class TestHost : IDisposable
 
     /// <summary>
     /// Resolves through Twitter.Helper.Extensions.ServiceCollectionExtension.AddTwitterHelper with
-    /// the settings as the registered configuration.
+    /// the settings as the registered configuration, in a scope disposed with this host.
     /// </summary>
-    public static IServiceProvider Provider(IDictionary<string, string?> settings) =>
-        Extensions.ServiceCollectionExtension.AddTwitterHelper(new ServiceCollection().AddSingleton(Configuration(settings))).BuildServiceProvider().CreateScope().ServiceProvider;
+    public IServiceProvider Provider(IDictionary<string, string?> settings)
+    {
+        var scope = Extensions.ServiceCollectionExtension.AddTwitterHelper(new ServiceCollection().AddSingleton(Configuration(settings))).BuildServiceProvider().CreateScope();
+        this.scopes.Add(scope);
+        return scope.ServiceProvider;
+    }
+
+    /// <summary>
+    /// The stand-in for X, started once with its sample data, and Chromium pointed at it.
+    /// </summary>
+    public static readonly Lazy<XSite.Site> Site = new(() =>
+    {
+        var port = FreePort();
+        Environment.SetEnvironmentVariable("BROWSING_HOST_RULES", $"MAP x.com 127.0.0.1:{port}, MAP pbs.twimg.com 127.0.0.1:{port}, MAP video.twimg.com 127.0.0.1:{port}");
+        return XSite.Site.Start(port, Path.Combine(AppContext.BaseDirectory, "sample.json"), Path.Combine(Path.GetTempPath(), $"x-stand-in-{port}.pem"));
+    });
+
+    /// <summary>
+    /// The settings for a run against the stand-in, signed in as its account without OTP.
+    /// </summary>
+    public Dictionary<string, string?> SiteSettings
+    {
+        get
+        {
+            _ = Site.Value;
+            var settings = this.Settings;
+            settings["Twitter:PageInterval"] = "1";
+            settings["Twitter:PageScrollInterval"] = "1";
+            settings["Twitter:PageScrollTimes"] = "1";
+            settings["Twitter:LoginUsername"] = "monitor@example.com";
+            settings["Twitter:LoginPassword"] = "secret";
+            settings["Twitter:LoginName"] = "monitor_account";
+            return settings;
+        }
+    }
 
     public static int FreePort()
     {
@@ -71,6 +106,8 @@ internal sealed class TestHost : IDisposable
 
     public void Dispose()
     {
+        this.scopes.ForEach(scope => scope.Dispose());
+
         try
         {
             Directory.Delete(this.Folder, true);
