@@ -161,17 +161,16 @@ namespace NET.Helper.Browsing
         }
 
         /// <summary>
-        /// Clicks element and, when the click starts a navigation, waits for it to finish, so that
-        /// the next wait reads the new page.
+        /// Clicks element and waits until the page's network is idle, so that a navigation or a
+        /// fetch that the click starts has finished before the next wait reads the page.
         /// </summary>
         private async Task ClickAsync(IElementHandle element)
         {
-            var navigation = this.Page.WaitForNavigationAsync(new NavigationOptions { Timeout = 1000 });
             await element.ClickAsync();
 
             try
             {
-                await navigation;
+                await this.Page.WaitForNetworkIdleAsync(new WaitForNetworkIdleOptions { IdleTime = 500, Timeout = 10000 });
             }
             catch (TimeoutException)
             {
