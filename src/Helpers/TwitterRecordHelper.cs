@@ -122,7 +122,7 @@ namespace Twitter.Helper.Helpers
     {
       // Keys are distinct (User, Url) pairs, so a post listed twice is checked once; the filter
       // below looks the pair up again, so every post needs a key here.
-      Dictionary<(string? User, string? Url), bool> postDownloadedUrls = posts.Select(post => (post.User!, post.Url!)).Distinct().ToDictionary(post => post, _ => false);
+      Dictionary<(string? User, string? Url), bool> postDownloadedUrls = posts.Select(post => (post.User ?? string.Empty, post.Url ?? string.Empty)).Distinct().ToDictionary(post => post, _ => false);
       string[] users = posts.Select(post => post.User ?? string.Empty).Where(user => !string.IsNullOrWhiteSpace(user)).Distinct().ToArray();
       List<(string? User, string? Url)> recordList = new List<(string? User, string? Url)>();
       List<(string? User, string? Url)> fileList = new List<(string? User, string? Url)>();

@@ -54,10 +54,12 @@ public class RecordTests : IDisposable
         File.WriteAllBytes(Path.Combine(this.UserFolder("alice", "20240131"), "dated.jpg"), new byte[102401]);
         File.WriteAllBytes(Path.Combine(this.UserFolder("alice"), "small.jpg"), new byte[102400]);
 
-        var (downloaded, record, posts) = await this.records.FilterDownloadedAsync([Post("row"), Post("listed"), Post("dated"), Post("small"), Post("new")]);
+        var noUser = new TwitterPostModel { Url = "https://pbs.twimg.com/media/zz?format=jpg&name=orig" };
+
+        var (downloaded, record, posts) = await this.records.FilterDownloadedAsync([Post("row"), Post("listed"), Post("dated"), Post("small"), Post("new"), noUser]);
 
         Assert.Equal((3, 3), (downloaded, record));
-        Assert.Equal([Post("small").Url, Post("new").Url], posts.Select(post => post.Url));
+        Assert.Equal([Post("small").Url, Post("new").Url, noUser.Url], posts.Select(post => post.Url));
 
         (downloaded, record, _) = await this.records.FilterDownloadedAsync([Post("row"), Post("new")]);
         Assert.Equal((3, 1), (downloaded, record));
