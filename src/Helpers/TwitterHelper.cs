@@ -193,10 +193,8 @@ namespace Twitter.Helper.Helpers
                             var jToken = JObject.Parse(text)["data"];
 
                             // For each media entity, the highest-bitrate video/mp4 variant is
-                            // kept. Images without video_info become empty strings and are dropped
-                            // by the amplify_video filter. First() throws when an entity has
-                            // variants but none is mp4, and the catch below then discards every
-                            // video from this response.
+                            // kept. Images without video_info, and entities whose variants hold no
+                            // mp4, become empty strings and are dropped by the amplify_video filter.
                             this.PostVideos.AddRange([.. jToken?["user"]?["result"]?["timeline"]?["timeline"]?["instructions"]?.SelectMany(timeline =>
                             timeline["entries"]?.SelectMany(entry =>
                             entry["content"]?["items"]?.SelectMany(item =>
@@ -204,12 +202,12 @@ namespace Twitter.Helper.Helpers
                             media["video_info"]?["variants"] is JToken variants ? variants
                             .Where(video => video["content_type"]?.ToObject<string>() == "video/mp4")
                             .OrderByDescending(video => video["bitrate"]?.ToObject<int>() ?? 0)
-                            .Select(video => video["url"]?.ToObject<string>()).First() ?? string.Empty : string.Empty) ?? [])
+                            .Select(video => video["url"]?.ToObject<string>()).FirstOrDefault() ?? string.Empty : string.Empty) ?? [])
                             ?? entry["content"]?["itemContent"]?["tweet_results"]?["result"]?["legacy"]?["entities"]?["media"]?.Select(media =>
                             media["video_info"]?["variants"] is JToken variants ? variants
                             .Where(video => video["content_type"]?.ToObject<string>() == "video/mp4")
                             .OrderByDescending(video => video["bitrate"]?.ToObject<int>() ?? 0)
-                            .Select(video => video["url"]?.ToObject<string>()).First() ?? string.Empty : string.Empty) ?? []) ?? [])
+                            .Select(video => video["url"]?.ToObject<string>()).FirstOrDefault() ?? string.Empty : string.Empty) ?? []) ?? [])
                             .Where(videoUrl => videoUrl.StartsWith("https://video.twimg.com/amplify_video"))
                             .Select(videoUrl => new TwitterPostModel { Url = videoUrl })]);
                         }

@@ -237,8 +237,9 @@ namespace Twitter.Helper.Helpers
       try
       {
         record.UserSHA = record.User.EncryptSHA();
-        // Only files directly in the user folder are counted, not those in subfolders.
-        record.Stored = Directory.GetFiles(downloadDirectory).Length;
+        // Only files directly in the user folder are counted, not those in subfolders; a user
+        // without a folder yet has none.
+        record.Stored = Directory.Exists(downloadDirectory) ? Directory.GetFiles(downloadDirectory).Length : 0;
         // The total joins rows matched by hash with rows that have no hash but match by plain
         // name, so each row is counted at most once.
         record.Historied = await TwitterPosts.Query.CountAsync(twitterPost => twitterPost.UserSHA == record.UserSHA, cancellationToken) +
