@@ -15,20 +15,20 @@ namespace Twitter.Helper.Helpers
 {
     internal class TwitterNotifyHelper : ITwitterNotifyHelper
     {
-        private readonly IOptions<TwitterOption> db;
-        private readonly IDatabase<TwitterDbContext> dc;
+        private readonly IOptions<TwitterOption> options;
+        private readonly IDatabase<TwitterDbContext> database;
         public TwitterNotifyHelper(IOptions<TwitterOption> options, IDatabase<TwitterDbContext> database)
         {
-            this.db = options;
-            this.dc = database;
+            this.options = options;
+            this.database = database;
         }
-        private IDatabaseTable<TwitterNotifyModel> TwitterNotifies => dc.Table<TwitterNotifyModel>();
+        private IDatabaseTable<TwitterNotifyModel> TwitterNotifies => database.Table<TwitterNotifyModel>();
         /// <summary>
         /// Creates the download folder if it is missing, then yields each subfolder name; a user
         /// counts as downloaded when a folder with that exact name exists. Re-read from disk on
         /// every access.
         /// </summary>
-        private IEnumerable<string> DownloadedUsers => System.IO.Directory.CreateDirectory(db.Value.DownloadFolder).GetDirectories().Select(directory => directory.Name);
+        private IEnumerable<string> DownloadedUsers => System.IO.Directory.CreateDirectory(options.Value.DownloadFolder).GetDirectories().Select(directory => directory.Name);
         /// <summary>
         /// Each Send method returns false instead of throwing when posting fails, including on
         /// cancellation.
@@ -38,7 +38,7 @@ namespace Twitter.Helper.Helpers
             using var httpClient = new HttpClient();
             try
             {
-                await httpClient.SendToChatAsync($"# 讀取貼文 {count} 筆: https://x.com/{user}", null, db.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
+                await httpClient.SendToChatAsync($"# 讀取貼文 {count} 筆: https://x.com/{user}", null, options.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
                 return true;
             }
             catch
@@ -51,7 +51,7 @@ namespace Twitter.Helper.Helpers
             using var httpClient = new HttpClient();
             try
             {
-                await httpClient.SendToChatAsync($"# 讀取圖片 {count} 筆: https://x.com/{user}", null, db.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
+                await httpClient.SendToChatAsync($"# 讀取圖片 {count} 筆: https://x.com/{user}", null, options.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
                 return true;
             }
             catch
@@ -64,7 +64,7 @@ namespace Twitter.Helper.Helpers
             using var httpClient = new HttpClient();
             try
             {
-                await httpClient.SendToChatAsync($"# 下載 {count} 筆: https://x.com/{user}", null, db.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
+                await httpClient.SendToChatAsync($"# 下載 {count} 筆: https://x.com/{user}", null, options.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
                 return true;
             }
             catch
@@ -79,7 +79,7 @@ namespace Twitter.Helper.Helpers
             {
                 // Only the number of users is reported, never their names; the sequence is
                 // enumerated once.
-                await httpClient.SendToChatAsync($"有 {users.Count()} 筆，於 {day} 天內未更新", null, db.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
+                await httpClient.SendToChatAsync($"有 {users.Count()} 筆，於 {day} 天內未更新", null, options.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
                 return true;
             }
             catch
@@ -93,18 +93,18 @@ namespace Twitter.Helper.Helpers
         /// </summary>
         private async Task ImportFileAsync(CancellationToken cancellationToken = default)
         {
-            if (!System.IO.File.Exists(db.Value.NotifyFile))
+            if (!System.IO.File.Exists(options.Value.NotifyFile))
             {
                 return;
             }
 
-            var twitterUsers = (await System.IO.File.ReadAllLinesAsync(db.Value.NotifyFile, cancellationToken)).Select(user => new TwitterNotifyModel()
+            var twitterUsers = (await System.IO.File.ReadAllLinesAsync(options.Value.NotifyFile, cancellationToken)).Select(user => new TwitterNotifyModel()
             {
                 User = user,
                 UserSHA = user.EncryptSHA()
             });
             await TwitterNotifies.InsertAsync(twitterUsers, cancellationToken);
-            System.IO.File.Delete(db.Value.NotifyFile);
+            System.IO.File.Delete(options.Value.NotifyFile);
         }
         public async Task<IEnumerable<TwitterPostModel>> FilterNotifiedAsync(IEnumerable<TwitterPostModel> posts, CancellationToken cancellationToken = default)
         {
@@ -118,8 +118,8 @@ namespace Twitter.Helper.Helpers
                 .ToDictionary(postUser => postUser, _ => false);
             // Names still waiting in the notify file count as notified too, so they are filtered
             // out before that file is imported into the table.
-            var notifiedUsers = System.IO.File.Exists(db.Value.NotifyFile)
-                ? await System.IO.File.ReadAllLinesAsync(db.Value.NotifyFile, cancellationToken)
+            var notifiedUsers = System.IO.File.Exists(options.Value.NotifyFile)
+                ? await System.IO.File.ReadAllLinesAsync(options.Value.NotifyFile, cancellationToken)
                 : Array.Empty<string>();
             foreach (var user in postUserNotified.Keys)
             {
@@ -175,7 +175,7 @@ namespace Twitter.Helper.Helpers
             using var httpClient = new HttpClient();
             try
             {
-                await httpClient.SendToChatAsync("# 未讀: https://x.com/" + post.PostUser, null, db.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
+                await httpClient.SendToChatAsync("# 未讀: https://x.com/" + post.PostUser, null, options.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
                 // The author is recorded only after the message is posted, so a failed post leaves
                 // them eligible to be reported again.
                 await TwitterNotifies.InsertAsync([new TwitterNotifyModel() { User = post.PostUser, UserSHA = post.PostUser.EncryptSHA() }], cancellationToken);
@@ -195,7 +195,7 @@ namespace Twitter.Helper.Helpers
             using var httpClient = new HttpClient();
             try
             {
-                await httpClient.SendToChatAsync($"# 讀取社區貼文 {count} 筆: https://x.com/i/communities/{communityId}", null, db.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
+                await httpClient.SendToChatAsync($"# 讀取社區貼文 {count} 筆: https://x.com/i/communities/{communityId}", null, options.Value.SynologyChatWebhook, cancellationToken /* Synology Chat Webhook Address */);
                 return true;
             }
             catch
