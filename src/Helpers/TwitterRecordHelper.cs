@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using NET.Extensions;
 using NET.Extensions.Database;
-using System.Collections;
-using System.Diagnostics.CodeAnalysis;
 using Twitter.Helper.Models;
 using Twitter.Helper.Options;
 
@@ -92,9 +90,9 @@ namespace Twitter.Helper.Helpers
     {
       string[] directories = Directory.GetDirectories(directory);
 
-      foreach (string tempDirectory in directories)
+      foreach (string childDirectory in directories)
       {
-        yield return GetUpdateCount(tempDirectory).Sum();
+        yield return GetUpdateCount(childDirectory).Sum();
       }
 
       yield return Directory.GetFiles(directory).Length;
@@ -136,10 +134,9 @@ namespace Twitter.Helper.Helpers
 
         if (File.Exists(recordFile))
         {
-          (string? User, string? Url)[] tempRecords =
+          recordList.AddRange(
             (await File.ReadAllLinesAsync(recordFile, cancellationToken))
-            .Select(line => (User: user, Url: line ?? string.Empty)).ToArray();
-          recordList.AddRange(tempRecords ?? Array.Empty<(string?, string?)>());
+            .Select(line => (User: user, Url: line ?? string.Empty)));
         }
 
         List<DirectoryInfo> downloadDirectories = Directory.CreateDirectory(recordDirectory).GetDirectories().ToList();
@@ -147,7 +144,7 @@ namespace Twitter.Helper.Helpers
         // and in dated subfolders are both checked; CreateDirectory also makes the folder exist,
         // so GetDirectories never throws for a new user.
         downloadDirectories.Add(Directory.CreateDirectory(recordDirectory));
-        (string? User, string? Url)[] tempFiles = downloadDirectories.SelectMany(downloadDirectory =>
+        fileList.AddRange(downloadDirectories.SelectMany(downloadDirectory =>
           downloadDirectory.GetFiles().Where(file =>
           {
             // Files of 100 KiB (102400 bytes) or less are ignored, so a small or partial file on
@@ -160,8 +157,7 @@ namespace Twitter.Helper.Helpers
             // below, so a file "abc.jpg" in folder "alice" or "alice/20240131" matches a post URL
             // ending in "/abc" for user "alice".
             return (user, file.Name.Replace(file.Extension, string.Empty));
-          })).ToArray();
-        fileList.AddRange(tempFiles);
+          })));
       }
 
       foreach ((string? User, string? Url) post in postDownloadedUrls.Keys)
@@ -230,7 +226,7 @@ namespace Twitter.Helper.Helpers
       return exists;
     }
 
-    public async Task<Boolean> InsertAsync(TwitterRecordModel record, CancellationToken cancellationToken)
+    public async Task<bool> InsertAsync(TwitterRecordModel record, CancellationToken cancellationToken)
     {
       string downloadDirectory = Path.Combine(_options.Value.DownloadFolder, record.User ?? string.Empty);
 
@@ -264,13 +260,9 @@ namespace Twitter.Helper.Helpers
         // the list is still sorted and returned.
         if (cancellationToken.IsCancellationRequested) break;
 
-        {
-          int record =
-            await TwitterPosts.Query.CountAsync(twitterPost => twitterPost.UserSHA == update.UserName.EncryptSHA(), cancellationToken) +
-            await TwitterPosts.Query.Where(twitterPost => string.IsNullOrWhiteSpace(twitterPost.UserSHA) == true).CountAsync(twitterPost => twitterPost.User == update.UserName, cancellationToken);
-
-          update.Record = record;
-        }
+        update.Record =
+          await TwitterPosts.Query.CountAsync(twitterPost => twitterPost.UserSHA == update.UserName.EncryptSHA(), cancellationToken) +
+          await TwitterPosts.Query.Where(twitterPost => string.IsNullOrWhiteSpace(twitterPost.UserSHA) == true).CountAsync(twitterPost => twitterPost.User == update.UserName, cancellationToken);
 
         // When no dated folder exists, the date of the newest saved post is used instead, as
         // yyyyMMdd, so 5 March 2024 becomes 20240305; it stays 0 when the account has no posts.
@@ -301,7 +293,7 @@ namespace Twitter.Helper.Helpers
     {
       // The folder is created when missing, so a new user gets Count 0 and LastDate 0 instead of
       // an error.
-      string downloadDirectory = Path.Combine(_options.Value.DownloadFolder, user); downloadDirectory = Directory.CreateDirectory(downloadDirectory).FullName;
+      string downloadDirectory = Directory.CreateDirectory(Path.Combine(_options.Value.DownloadFolder, user)).FullName;
       int count = GetUpdateCount(downloadDirectory).Sum();
       int lastDate = Directory.GetDirectories(downloadDirectory).Select(dateDirectory => int.TryParse(Path.GetFileName(dateDirectory), out int date) ? date : 0).OrderByDescending(date => date).FirstOrDefault();
 
@@ -310,10 +302,9 @@ namespace Twitter.Helper.Helpers
         Directory = downloadDirectory,
         Count = count
       };
-      int record =
+      model.Record =
             await TwitterPosts.Query.CountAsync(twitterPost => twitterPost.UserSHA == user.EncryptSHA(), cancellationToken) +
             await TwitterPosts.Query.Where(twitterPost => string.IsNullOrWhiteSpace(twitterPost.UserSHA) == true).CountAsync(twitterPost => twitterPost.User == user, cancellationToken);
-      model.Record = record;
 
 
       model.LastDate = lastDate;
@@ -356,13 +347,9 @@ namespace Twitter.Helper.Helpers
       {
         if (cancellationToken.IsCancellationRequested) break;
 
-        {
-          int record =
-            await TwitterPosts.Query.CountAsync(twitterPost => twitterPost.UserSHA == update.CommunityId.EncryptSHA(), cancellationToken) +
-            await TwitterPosts.Query.Where(twitterPost => string.IsNullOrWhiteSpace(twitterPost.UserSHA) == true).CountAsync(twitterPost => twitterPost.User == update.CommunityId, cancellationToken);
-
-          update.Record = record;
-        }
+        update.Record =
+          await TwitterPosts.Query.CountAsync(twitterPost => twitterPost.UserSHA == update.CommunityId.EncryptSHA(), cancellationToken) +
+          await TwitterPosts.Query.Where(twitterPost => string.IsNullOrWhiteSpace(twitterPost.UserSHA) == true).CountAsync(twitterPost => twitterPost.User == update.CommunityId, cancellationToken);
 
         if (update.LastDate <= 0)
         {
@@ -387,7 +374,7 @@ namespace Twitter.Helper.Helpers
 
     public async Task<TwitterRecordUpdateCommunityModel> GetUpdateCommunityAsync(string communityId, CancellationToken cancellationToken = default)
     {
-      string downloadDirectory = Path.Combine(_options.Value.DownloadCommunityFolder, communityId); downloadDirectory = Directory.CreateDirectory(downloadDirectory).FullName;
+      string downloadDirectory = Directory.CreateDirectory(Path.Combine(_options.Value.DownloadCommunityFolder, communityId)).FullName;
       int count = GetUpdateCount(downloadDirectory).Sum();
       int lastDate = Directory.GetDirectories(downloadDirectory).Select(dateDirectory => int.TryParse(Path.GetFileName(dateDirectory), out int date) ? date : 0).OrderByDescending(date => date).FirstOrDefault();
 
@@ -396,10 +383,9 @@ namespace Twitter.Helper.Helpers
         Directory = downloadDirectory,
         Count = count
       };
-      int record =
+      model.Record =
             await TwitterPosts.Query.CountAsync(twitterPost => twitterPost.UserSHA == communityId.EncryptSHA(), cancellationToken) +
             await TwitterPosts.Query.Where(twitterPost => string.IsNullOrWhiteSpace(twitterPost.UserSHA) == true).CountAsync(twitterPost => twitterPost.User == communityId, cancellationToken);
-      model.Record = record;
 
 
       model.LastDate = lastDate;
