@@ -486,8 +486,7 @@ namespace Twitter.Helper.Helpers
             // Confirms the interstitial some profiles show before content. Its absence is ignored.
             _ = await this.browsingHelper.TryPageClickAsync("button", "div > span > span", "Yes, view profile");
 
-            var skip = 0;
-            (_, skip, this.PreviousPosts) = await this.twitterRecordHelper.FilterDownloadedAsync(this.Posts.Select(post =>
+            (_, var skip, this.PreviousPosts) = await this.twitterRecordHelper.FilterDownloadedAsync(this.Posts.Select(post =>
             {
                 post.User = user;
                 return post;
@@ -512,8 +511,7 @@ namespace Twitter.Helper.Helpers
 
             _ = await this.browsingHelper.TryPageClickAsync("button", "div > span > span", "Yes, view profile");
 
-            var skip = 0;
-            (_, skip, this.PreviousPosts) = await this.twitterRecordHelper.FilterDownloadedAsync(this.Media.Select(media => new TwitterPostModel
+            (_, var skip, this.PreviousPosts) = await this.twitterRecordHelper.FilterDownloadedAsync(this.Media.Select(media => new TwitterPostModel
             {
                 User = user,
                 Url = media,
